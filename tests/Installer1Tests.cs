@@ -76,8 +76,9 @@ namespace Installer.Tests
 			string isvBefore = Load(isvConfig).OuterXml;
 
 			Run(true);
-			Assert.Contains("Version=1.0.0.26175", Load(webConfig).SelectSingleNode(Module).Attributes["type"].Value);
-			Assert.NotNull(Load(webConfig).SelectSingleNode(Handler));
+			XmlElement web = Load(webConfig);
+			Assert.Contains("Version=1.0.0.26175", web.SelectSingleNode(Module).Attributes["type"].Value);
+			Assert.NotNull(web.SelectSingleNode(Handler));
 			Assert.NotNull(Load(isvConfig).SelectSingleNode(Button));
 
 			Run(false);
