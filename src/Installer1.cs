@@ -61,8 +61,11 @@ namespace Installer
 				string version = "1.0.0.26175";
 				// The CRM site location is read from the registry key opened read-only; both
 				// configuration files are resolved relative to it.
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSCRM", false);
-				string webSitePath = key.GetValue("WebSitePath").ToString();
+				string webSitePath;
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSCRM", false))
+				{
+					webSitePath = key.GetValue("WebSitePath").ToString();
+				}
 				string webConfigFilename = webSitePath + "\\web.config";
 				// If the site has no web.config, this step is skipped and only the toolbar file is
 				// updated.
@@ -190,8 +193,11 @@ namespace Installer
 			try
 			{
 				// modify website's web.config
-				RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSCRM", false);
-				string webSitePath = key.GetValue("WebSitePath").ToString();
+				string webSitePath;
+				using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\MSCRM", false))
+				{
+					webSitePath = key.GetValue("WebSitePath").ToString();
+				}
 				string webConfigFilename = webSitePath + "\\web.config";
 				if (File.Exists(webConfigFilename))
 				{
